@@ -9,7 +9,7 @@ namespace RenleTra.Optimizely.ContentSeeder.Abstractions;
 /// <param name="SectionCount">Number of sections tracked.</param>
 /// <param name="LastSeededUtc">Timestamp of the most recent seeding in UTC.</param>
 /// <param name="HasPartialRun">Whether a partial run has been detected (Run is NULL).</param>
-/// <param name="IsChanged">Whether the Optimizely content for this seed definition has been modified outside of the seeder.</param>
+/// <param name="ModifiedSinceSeeded">Whether the Optimizely content for this seed definition has been modified outside of the seeder.</param>
 public sealed record SeedDefinitionStatus(
   string SeedDefinitionId,
   int PageCount,
@@ -17,7 +17,7 @@ public sealed record SeedDefinitionStatus(
   int SectionCount,
   DateTime? LastSeededUtc,
   bool HasPartialRun,
-  bool IsChanged = false);
+  bool ModifiedSinceSeeded = false);
 
 /// <summary>
 /// Snapshot of the overall content seeded by the seeding service.

@@ -1,7 +1,7 @@
 /*
  * Describes one node of the seed tree: a content type, how many instances to create, an optional
  * configurator, and per-property instructions for content areas, images, videos and references,
- * along with child nodes. Every value is set once, in the internal constructor. The constructor
+ * along with child nodes. Every value is set once, in the public constructor. The constructor
  * checks the type, the count and the key, and replaces absent lists and the video map with empty
  * ones so that readers need not test them for null. Rules that span nodes, such as unique keys and
  * resolvable references, are checked by SeedTree.Validate.
@@ -73,7 +73,7 @@ public class SeedNode
     public IReadOnlyList<ContentReferenceAssignment> References { get; }
 
     /// <summary>Creates a node from its parts. The one place that checks they hang together.</summary>
-    internal SeedNode(Type type, int count = 1, IReadOnlyList<ContentAreaAssignment>? contentAreaAssignments = null,
+    public SeedNode(Type type, int count = 1, IReadOnlyList<ContentAreaAssignment>? contentAreaAssignments = null,
         Action<object, int>? configure = null, IReadOnlyDictionary<string, (int Width, int Height)>? imageSizes = null,
         IReadOnlyList<SeedNode>? children = null, IReadOnlyDictionary<string, VideoSource>? videos = null,
         string? instance = null, IReadOnlyDictionary<string, ImageProvider>? imageProviders = null, string? key = null,

@@ -25,7 +25,7 @@ public class SeedTree
     public IReadOnlyList<SeedNode> Nodes { get; }
 
     /// <summary>Groups blocks and root nodes into a content tree.</summary>
-    internal SeedTree(IReadOnlyList<BlockDefinition>? blocks = null, IReadOnlyList<SeedNode>? nodes = null)
+    public SeedTree(IReadOnlyList<BlockDefinition>? blocks = null, IReadOnlyList<SeedNode>? nodes = null)
     {
         // A tree with no blocks and no nodes is valid; Validate walks nothing and returns.
         Blocks = blocks ?? [];

@@ -62,7 +62,7 @@ public sealed record AiContentRequest(
     /// <summary>
     /// What the provider is being asked to do: write, translate or shorten.
     /// </summary>
-    public AiRequestKind Kind { get; init; } = AiRequestKind.Compose;
+    public AiRequestKind Kind { get; init; } = AiRequestKind.Write;
 }
 
 /// <summary>

@@ -71,7 +71,7 @@ public sealed class BogusContentGenerationProvider : IContentGenerationProvider,
         IEnumerable<PropertyInfo> properties,
         string language,
         Type? contentType = null,
-        IReadOnlyDictionary<string, (int width, int height)>? imageSizes = null,
+        IReadOnlyDictionary<string, (int Width, int Height)>? imageSizes = null,
         CancellationToken ct = default)
         => PopulateAsync(content, properties, language, contentType, imageSizes, null, ct);
 
@@ -84,7 +84,7 @@ public sealed class BogusContentGenerationProvider : IContentGenerationProvider,
         IEnumerable<PropertyInfo> properties,
         string language,
         Type? contentType,
-        IReadOnlyDictionary<string, (int width, int height)>? imageSizes,
+        IReadOnlyDictionary<string, (int Width, int Height)>? imageSizes,
         IReadOnlyDictionary<string, ImageProvider>? imageProviders,
         CancellationToken ct = default)
         => await PopulateCoreAsync(
