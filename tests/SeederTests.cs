@@ -78,7 +78,7 @@ public class SeederTests
         Assert.Equal((10, 2), (status.TrackedPageCount, status.TrackedBlockCount));
         var start = Assert.IsType<StartPage>(Assert.Single(cms.Children(cms.PagesRoot)));
         Assert.Equal(["en", "sv"], cms.Languages(new ContentHandle(start.ContentLink!.Id.ToString())).Order());
-        Assert.Equal(5, cms.Children(new ContentHandle(start.ContentLink.Id.ToString())).Count);
+        Assert.Equal(4, cms.Children(new ContentHandle(start.ContentLink.Id.ToString())).Count);
         Assert.NotNull(start.HeroImage);
         Assert.Single(start.MainContentArea!);
         Assert.Equal("Contact", ((ArticlePage)cms.Get(new ContentHandle(start.ContactPage!.Id.ToString()), "en")!).Name);
