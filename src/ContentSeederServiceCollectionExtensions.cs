@@ -50,6 +50,7 @@ public static class ContentSeederServiceCollectionExtensions
         services.AddScoped<ISeedTracker, ContentSeederRepository>();
         services.AddScoped<ContentSeederMigration>();
         services.TryAddSingleton<IBogusPropertyMap, DefaultBogusPropertyMap>();
+        services.TryAddScoped<BogusContentGenerationProvider>();
         services.TryAddScoped<IContentGenerationProvider, BogusContentGenerationProvider>();
         services.AddScoped<ISeedDefinitionAccessor, SeedDefinitionAccessor>();
         services.AddSingleton<SeedOperationMonitor>();

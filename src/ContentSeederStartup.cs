@@ -30,8 +30,8 @@ internal sealed class ContentSeederStartup(
             await scope.ServiceProvider.GetRequiredService<ContentSeederMigration>().RunAsync(cancellationToken).ConfigureAwait(false);
             SeederProviders providers = DescribeProviders(scope.ServiceProvider);
             logger.LogInformation(
-                "ContentSeeder: text provider {Text} ({TextDetail}); image provider {Images} ({ImagesDetail}).",
-                providers.Text.Name, providers.Text.Detail, providers.Images.Name, providers.Images.Detail);
+                "ContentSeeder: text provider {Text}; image provider {Images}.",
+                Named(providers.Text), Named(providers.Images));
         }
 
         if (options.Value.SeedOnStartup)
@@ -53,4 +53,8 @@ internal sealed class ContentSeederStartup(
 
     private static ProviderInfo Describe(object provider) =>
         (provider as IDescribesProvider)?.Describe() ?? new ProviderInfo(provider.GetType().Name);
+
+    /// <summary>The provider's name, followed by its detail in brackets when it has one.</summary>
+    private static string Named(ProviderInfo provider) =>
+        provider.Detail is null ? provider.Name : $"{provider.Name} ({provider.Detail})";
 }

@@ -5,9 +5,11 @@ using System.Data;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using RenleTra.Optimizely.ContentSeeder.Abstractions;
+using RenleTra.Optimizely.ContentSeeder.Definitions;
 using RenleTra.Optimizely.ContentSeeder.Example;
 using RenleTra.Optimizely.ContentSeeder.Infrastructure;
 using RenleTra.Optimizely.ContentSeeder.Providers.Media;
@@ -101,6 +103,43 @@ public class SeederTests
     }
 
     [Fact]
+    public async Task ChangedTreeIsReportedUntilReseeded()
+    {
+        var definition = new CountedDefinition();
+        await using var example = new ExampleHost();
+        await using var host = example.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<ISeedDefinition>(definition)));
+        using var scope = host.Services.CreateScope();
+        var orchestrator = scope.ServiceProvider.GetRequiredService<ISeedOrchestrator>();
+        await orchestrator.SeedAsync("counted");
+
+        definition.Count = 2;
+
+        Assert.Equal(["counted"], await orchestrator.GetChangedDefinitionsAsync());
+        Assert.True((await orchestrator.DryRunAsync("counted")).Definitions[0].DefinitionChanged);
+        await orchestrator.ReseedAsync("counted");
+        Assert.Empty(await orchestrator.GetChangedDefinitionsAsync());
+    }
+
+    [Fact]
+    public async Task FailedSaveLeavesAPartialRunUntilReseeded()
+    {
+        await using var example = new ExampleHost();
+        await using var host = example.WithWebHostBuilder(b => b.ConfigureTestServices(
+            s => s.AddSingleton<IContentWriter>(sp => new FailsOnceOnContact(sp.GetRequiredService<InMemoryCms>()))));
+        using var scope = host.Services.CreateScope();
+        var orchestrator = scope.ServiceProvider.GetRequiredService<ISeedOrchestrator>();
+        var tracker = scope.ServiceProvider.GetRequiredService<ISeedTracker>();
+
+        await Assert.ThrowsAsync<IOException>(() => orchestrator.SeedAsync());
+
+        Assert.True((await tracker.GetStatusAsync()).HasPartialRun);
+        Assert.True((await orchestrator.DryRunAsync()).Definitions[0].HasPartialRun);
+        await orchestrator.ReseedAsync();
+        Assert.False((await tracker.GetStatusAsync()).HasPartialRun);
+        Assert.False((await orchestrator.DryRunAsync()).Definitions[0].HasPartialRun);
+    }
+
+    [Fact]
     public async Task SeedOverHttpAnswers202Then409AndMailsTheRequester()
     {
         using var smtp = new SmtpSink();
@@ -135,6 +174,49 @@ public class SeederTests
         while (status.Contains("\"isRunning\":true"));
 
         Assert.Contains("\"cancelled\":true", status);
+    }
+
+    /// <summary>A definition of one row of articles whose count a test changes after a seed.</summary>
+    private sealed class CountedDefinition : ISeedDefinition
+    {
+        public int Count { get; set; } = 1;
+
+        public string Id => "counted";
+
+        public SeedTree Build() => new(nodes: [new SeedNode(typeof(ArticlePage), count: Count)]);
+    }
+
+    /// <summary>The example's CMS, except that the first save of the contact page fails.</summary>
+    private sealed class FailsOnceOnContact(InMemoryCms cms) : IContentWriter
+    {
+        private bool _failed;
+
+        public ContentHandle PagesRoot => cms.PagesRoot;
+
+        public Task<ContentHandle> GetFolderAsync(string path, CancellationToken ct = default) => cms.GetFolderAsync(path, ct);
+
+        public object Create(Type contentType, ContentHandle parent, Guid contentGuid) => cms.Create(contentType, parent, contentGuid);
+
+        public object CreateLanguageVersion(ContentHandle content, string language) => cms.CreateLanguageVersion(content, language);
+
+        public object? Get(ContentHandle content, string language) => cms.Get(content, language);
+
+        public Task<ContentHandle> SaveAsync(object content, string language, CancellationToken ct = default)
+        {
+            if (content is ArticlePage { Name: "Contact" } && !_failed)
+            {
+                _failed = true;
+                throw new IOException("The CMS refused the save.");
+            }
+            return cms.SaveAsync(content, language, ct);
+        }
+
+        public Task DeleteAsync(ContentHandle content, CancellationToken ct = default) => cms.DeleteAsync(content, ct);
+
+        public Task<ContentHandle> SaveMediaAsync(string folderPath, string fileName, byte[] data, CancellationToken ct = default) =>
+            cms.SaveMediaAsync(folderPath, fileName, data, ct);
+
+        public Task DeleteFolderAsync(string folderPath, CancellationToken ct = default) => cms.DeleteFolderAsync(folderPath, ct);
     }
 
     /// <summary>A one-message SMTP listener on a free local port that keeps the whole dialogue.</summary>

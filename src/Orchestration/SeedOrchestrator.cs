@@ -297,7 +297,8 @@ internal sealed class SeedOrchestrator(
                     }
                     else
                     {
-                        await generator.PopulateAsync(version, Properties(item.Type).Where(model.IsCultureSpecific), language, item.Type, null, token).ConfigureAwait(false);
+                        var videoProperties = item.Videos.SelectMany(v => new[] { v.Key, v.Value.TitleProperty }).ToHashSet();
+                        await generator.PopulateAsync(version, Properties(item.Type).Where(p => model.IsCultureSpecific(p) && !videoProperties.Contains(p.Name)), language, item.Type, null, token).ConfigureAwait(false);
                     }
                 }
                 return (Item: item, Version: version);
