@@ -25,16 +25,18 @@ public class ProviderTests
     {
         await using var example = new ExampleHost();
         await using var host = example.WithWebHostBuilder(b => b.ConfigureTestServices(
-            s => s.AddScoped<IContentGenerationProvider, EchoAi>()));
+            s => s.AddScoped<IContentGenerationProvider, EchoAi>().AddSingleton<ISeedDefinition, BriefedDefinition>()));
         var cms = host.Services.GetRequiredService<InMemoryCms>();
         using var scope = host.Services.CreateScope();
 
         await scope.ServiceProvider.GetRequiredService<ISeedOrchestrator>().SeedAsync();
 
-        var start = (StartPage)Assert.Single(cms.Children(cms.PagesRoot));
+        var start = cms.Children(cms.PagesRoot).OfType<StartPage>().Single();
         var swedish = (StartPage)cms.Get(new ContentHandle(start.ContentLink!.Id.ToString()), "sv")!;
         Assert.Equal("Written Heading", start.Heading);
         Assert.Equal("sv: Written Heading", swedish.Heading);
+        Assert.Equal("<ul><li>Written</li>\n<li>MainBody</li></ul>", start.MainBody!.Html);
+        Assert.Equal("Written", cms.Children(cms.PagesRoot).OfType<ArticlePage>().Single().Heading);
     }
 
     [Fact]
@@ -63,7 +65,22 @@ public class ProviderTests
         Assert.Contains(cms.MediaIn("Images/Seeded/sample-site"), media => media.Name == "clip.mp4");
     }
 
-    /// <summary>An AI provider whose model writes each field's name and translates by prefixing the language.</summary>
+    /// <summary>One lead article whose instance brief keeps the type-wide one-word limit on its heading.</summary>
+    private sealed class BriefedDefinition : IAiSeedDefinition
+    {
+        public string Id => "briefed";
+
+        public AiWritingBrief WritingBrief { get; } = new AiWritingBrief()
+            .ForContentType<ArticlePage>(b => b.Property(p => p.Heading, "A heading.", maxWords: 1))
+            .ForContentType<ArticlePage>("lead", b => b.Property(p => p.Heading, "The lead story's heading."));
+
+        public SeedTree Build() => new(nodes: [new SeedNode(typeof(ArticlePage), instance: "lead")]);
+    }
+
+    /// <summary>
+    /// An AI provider whose model writes each field's name, rich text as a list with a blank line
+    /// between its items, and translates by prefixing the language.
+    /// </summary>
     private sealed class EchoAi(BogusContentGenerationProvider fallback, ISeedDefinitionAccessor definitions,
         IRichTextConverter richText, ILogger<EchoAi> logger, IContentModelAdapter model)
         : AiContentGenerationProvider(fallback, definitions, richText, logger, model)
@@ -73,7 +90,8 @@ public class ProviderTests
         protected override Task<string?> GenerateJsonAsync(AiContentRequest request, CancellationToken ct) =>
             Task.FromResult<string?>(JsonSerializer.Serialize(request.Fields.ToDictionary(
                 f => f.Name,
-                f => request.Kind == AiRequestKind.Translate ? $"{request.Language}: {f.SourceText}" : $"Written {f.Name}")));
+                f => request.Kind == AiRequestKind.Translate ? $"{request.Language}: {f.SourceText}"
+                    : f.Kind == AiTextFieldKind.RichText ? $"<ul><li>Written</li>\n\n<li>{f.Name}</li></ul>" : $"Written {f.Name}")));
     }
 
     /// <summary>Answers for Picsum, the YouTube and Vimeo feeds and a video file; a playlist feed fails.</summary>

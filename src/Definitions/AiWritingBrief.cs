@@ -90,9 +90,8 @@ public sealed class AiWritingBrief
             AddPrompt(prompts, brief);
             foreach (var (property, text) in brief.PropertyGuidance)
             {
-                // Later briefs overwrite earlier guidance and limits property by property. In this
-                // pass, a later brief that gives guidance without limits leaves an earlier limit
-                // in place.
+                // Later briefs overwrite earlier guidance and limits property by property. A later
+                // brief that gives guidance without limits leaves an earlier limit in place.
                 guidance[property] = text;
             }
 
@@ -110,10 +109,8 @@ public sealed class AiWritingBrief
             AddPrompt(prompts, brief);
             foreach (var (property, text) in brief.PropertyGuidance)
             {
+                // As in the type-wide pass, guidance without limits keeps an inherited limit.
                 guidance[property] = text;
-                // Unlike the type-wide pass, instance guidance drops any inherited limit for that
-                // property. The limit that survives is the instance brief's own, or none.
-                limits.Remove(property);
             }
 
             foreach (var (property, limit) in brief.PropertyLimits)

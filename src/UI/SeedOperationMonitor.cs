@@ -137,8 +137,17 @@ public sealed class SeedOperationMonitor
         }
 
         // Cancel runs registered callbacks synchronously. Calling it after leaving the lock keeps
-        // those callbacks from running while _sync is held.
-        source.Cancel();
+        // those callbacks from running while _sync is held. Complete may dispose the source in
+        // between, and then the run has already ended.
+        try
+        {
+            source.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            return false;
+        }
+
         return true;
     }
 

@@ -102,6 +102,8 @@ public static partial class AiTextFormatting
         // Sanitise runs after the paragraph tags have been removed, so the wrapping below does not
         // nest a surviving p tag inside a new one.
         text = Sanitise(text);
+        // Blank lines inside a list or quote are folded, so the block stays one whole paragraph.
+        text = BlockElement().Replace(text, block => ParagraphBreak().Replace(block.Value, "\n"));
 
         // Each non-empty paragraph is wrapped unless it is already a block element, up to the
         // requested number of paragraphs.
@@ -261,6 +263,9 @@ public static partial class AiTextFormatting
 
     [GeneratedRegex(@"\n\s*\n")]
     private static partial Regex ParagraphBreak();
+
+    [GeneratedRegex(@"<(ul|ol|blockquote)>.*?</\1>", RegexOptions.Singleline)]
+    private static partial Regex BlockElement();
 
     [GeneratedRegex(@"(\*\*|__|^#{1,6}\s+)", RegexOptions.Multiline)]
     private static partial Regex MarkdownMarkers();

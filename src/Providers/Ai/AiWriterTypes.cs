@@ -425,7 +425,11 @@ public static class AiPromptBuilder
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         }));
         user.AppendLine();
-        user.AppendLine("Reply with a JSON object containing exactly these fields, each holding only the rewritten text. Use plain text only: no markdown, and no HTML tags of any kind.");
+        if (fields.Any(f => f.Kind == AiTextFieldKind.RichText))
+        {
+            user.AppendLine("Rich text fields hold HTML. Keep their tags and structure, and shorten only the text between the tags.");
+        }
+        user.Append("Reply with a JSON object containing exactly these fields, each holding only the rewritten text. ").AppendLine(FormatRule(fields));
 
         // Each schema description repeats the field's requirement after a fixed lead sentence, so
         // the limit also reaches providers that read only the schema.

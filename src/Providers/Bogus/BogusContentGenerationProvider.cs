@@ -154,10 +154,10 @@ public sealed class BogusContentGenerationProvider : IContentGenerationProvider,
                             prop.SetValue(content, _model.FromAsset(prop.PropertyType, handle));
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (ex is not OperationCanceledException)
                     {
                         // A failed image only skips this property; the loop goes on with the next
-                        // one.
+                        // one. A cancellation goes on to the caller.
                         _logger.LogWarning(ex,
                             "Failed to create image asset for {PropertyName} on {ContentType}. Skipping.",
                             prop.Name, content.GetType().Name);
