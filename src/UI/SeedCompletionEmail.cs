@@ -13,6 +13,7 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using RenleTra.Optimizely.ContentSeeder.Abstractions;
+using RenleTra.Optimizely.ContentSeeder.Localization;
 using RenleTra.Optimizely.ContentSeeder.Options;
 
 namespace RenleTra.Optimizely.ContentSeeder.UI;
@@ -74,7 +75,7 @@ internal sealed class SeedCompletionEmail(
             // A run with no name is labelled Seed. Any name other than Reseed, compared
             // case-insensitively, produces the word seeded.
             var email = SeedCompletionEmailBuilder.Build(
-                monitor.Current.Name ?? "Seed",
+                monitor.Current.Name ?? BackgroundJobOrchestrator.Seed,
                 DateTime.UtcNow,
                 status,
                 definitions,
@@ -141,8 +142,7 @@ internal sealed class SeedCompletionEmail(
 internal static class SeedCompletionEmailBuilder
 {
     /// <summary>
-    /// These are the palette for the inline styles. Several HTML literals below repeat the same hex
-    /// values directly, so changing a colour means editing both places.
+    /// These are the palette for the inline styles.
     /// </summary>
     private const string Navy = "#080736";
     private const string Blue = "#0037ff";
@@ -181,7 +181,7 @@ internal static class SeedCompletionEmailBuilder
     {
         // For example, Reseed or reseed gives reseeded, while Seed, any other name or the fallback
         // gives seeded. Capitalise therefore always receives a non-empty word.
-        var verb = operation.Equals("Reseed", StringComparison.OrdinalIgnoreCase) ? "reseeded" : "seeded";
+        var verb = operation.Equals(BackgroundJobOrchestrator.Reseed, StringComparison.OrdinalIgnoreCase) ? "reseeded" : "seeded";
 
         // Rendered in UTC.
         var when = completedUtc.ToString("d MMM yyyy 'at' HH:mm 'UTC'", System.Globalization.CultureInfo.InvariantCulture);
@@ -224,27 +224,27 @@ internal static class SeedCompletionEmailBuilder
 
         sb.Append("<!doctype html><html><head><meta charset=\"utf-8\">");
         sb.Append("<meta name=\"viewport\" content=\"width=device-width\"></head>");
-        sb.Append($"<body style=\"margin:0;padding:0;background:{Canvas};font-family:{Font};color:#262626;\">");
-        sb.Append("<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" style=\"background:#f5f5f5;\"><tr>");
+        sb.Append($"<body style=\"margin:0;padding:0;background:{Canvas};font-family:{Font};color:{Text};\">");
+        sb.Append($"<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" style=\"background:{Canvas};\"><tr>");
         sb.Append("<td align=\"center\" style=\"padding:24px 12px;\">");
         sb.Append(
             "<table role=\"presentation\" width=\"600\" cellpadding=\"0\" cellspacing=\"0\" " +
-            "style=\"max-width:600px;width:100%;background:#ffffff;border:1px solid #d6d6d6;\">");
+            $"style=\"max-width:600px;width:100%;background:#ffffff;border:1px solid {Line};\">");
 
         // Header bar in navy, so the email reads as this add-on.
         sb.Append(
-            "<tr><td style=\"background:#080736;padding:20px 24px;\">");
+            $"<tr><td style=\"background:{Navy};padding:20px 24px;\">");
         sb.Append(
-            "<div style=\"font-size:12px;letter-spacing:.08em;text-transform:uppercase;color:#b3c3ff;\">Add-on</div>");
+            $"<div style=\"font-size:12px;letter-spacing:.08em;text-transform:uppercase;color:{BlueLine};\">Add-on</div>");
         sb.Append(
             "<div style=\"font-size:22px;font-weight:600;color:#ffffff;margin-top:4px;\">Content Seeder</div>");
         sb.Append("</td></tr>");
 
         sb.Append("<tr><td style=\"padding:24px;\">");
-        sb.Append($"<p style=\"margin:0 0 8px;font-size:16px;\">The content seed you started has finished.</p>");
+        sb.Append("<p style=\"margin:0 0 8px;font-size:16px;\">The content seed you started has finished.</p>");
         // Capitalise turns reseeded into Reseeded, which is followed by the timestamp. Both are
         // HTML-encoded.
-        sb.Append($"<p style=\"margin:0 0 20px;font-size:14px;color:#707070;\">{Enc(Capitalise(verb))} {Enc(when)}.</p>");
+        sb.Append($"<p style=\"margin:0 0 20px;font-size:14px;color:{Muted};\">{Enc(Capitalise(verb))} {Enc(when)}.</p>");
 
         // Headline totals
         var cellWidth = 100 / Math.Max(totals.Count, 1);
@@ -253,11 +253,11 @@ internal static class SeedCompletionEmailBuilder
         sb.Append("<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"8\"><tr>");
         foreach (var item in totals)
         {
-            sb.Append($"<td width=\"{cellWidth}%\" align=\"center\" style=\"background:#e6ebff;border:1px solid #b3c3ff;padding:12px 8px;\">");
+            sb.Append($"<td width=\"{cellWidth}%\" align=\"center\" style=\"background:{BlueTint};border:1px solid {BlueLine};padding:12px 8px;\">");
             // N0 with the invariant culture groups thousands with commas and shows no decimals, so
             // 1234 becomes 1,234 whatever the server culture is.
-            sb.Append($"<div style=\"font-size:24px;font-weight:600;color:{Blue};\">{item.Count.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)}</div>");
-            sb.Append($"<div style=\"font-size:12px;color:#707070;text-transform:uppercase;letter-spacing:.05em;\">{Enc(item.Kind)}</div>");
+            sb.Append($"<div style=\"font-size:24px;font-weight:600;color:{Blue};\">{Num(item.Count)}</div>");
+            sb.Append($"<div style=\"font-size:12px;color:{Muted};text-transform:uppercase;letter-spacing:.05em;\">{Enc(item.Kind)}</div>");
             sb.Append("</td>");
         }
         sb.Append("</tr></table>");
@@ -268,7 +268,7 @@ internal static class SeedCompletionEmailBuilder
         // the heading with no lines under it.
         if (definitions.Count == 0)
         {
-            sb.Append("<p style=\"margin:0;font-size:14px;color:#707070;\">No seed definitions are registered.</p>");
+            sb.Append($"<p style=\"margin:0;font-size:14px;color:{Muted};\">No seed definitions are registered.</p>");
         }
         else
         {
@@ -276,18 +276,18 @@ internal static class SeedCompletionEmailBuilder
                 "<table role=\"presentation\" width=\"100%\" cellpadding=\"8\" cellspacing=\"0\" " +
                 "style=\"border-collapse:collapse;font-size:13px;\">");
             sb.Append(
-                "<tr style=\"background:#f5f5f5;color:#707070;text-align:left;\">" +
-                "<th style=\"border-bottom:1px solid #d6d6d6;\">Definition</th>" +
-                "<th style=\"border-bottom:1px solid #d6d6d6;text-align:right;\">Pages</th>" +
-                "<th style=\"border-bottom:1px solid #d6d6d6;text-align:right;\">Blocks</th>");
+                $"<tr style=\"background:{Canvas};color:{Muted};text-align:left;\">" +
+                $"<th style=\"border-bottom:1px solid {Line};\">Definition</th>" +
+                $"<th style=\"border-bottom:1px solid {Line};text-align:right;\">Pages</th>" +
+                $"<th style=\"border-bottom:1px solid {Line};text-align:right;\">Blocks</th>");
             // Header cells and row cells test the same flag, so the Sections column appears in
             // both or in neither and the columns stay aligned.
             if (supportsSections)
             {
-                sb.Append("<th style=\"border-bottom:1px solid #d6d6d6;text-align:right;\">Sections</th>");
+                sb.Append($"<th style=\"border-bottom:1px solid {Line};text-align:right;\">Sections</th>");
             }
 
-            sb.Append("<th style=\"border-bottom:1px solid #d6d6d6;\">Last seeded</th></tr>");
+            sb.Append($"<th style=\"border-bottom:1px solid {Line};\">Last seeded</th></tr>");
 
             foreach (var def in definitions)
             {
@@ -302,9 +302,9 @@ internal static class SeedCompletionEmailBuilder
                     sb.Append($"<td style=\"border-bottom:1px solid {Line};text-align:right;\">{Num(def.SectionCount)}</td>");
                 }
 
-                // LastSeen gives never for a definition with no seed time, and a date and time
+                // LastSeeded gives never for a definition with no seed time, and a date and time
                 // with no zone label otherwise.
-                sb.Append($"<td style=\"border-bottom:1px solid {Line};color:{Muted};\">{Enc(LastSeen(def))}</td>");
+                sb.Append($"<td style=\"border-bottom:1px solid {Line};color:{Muted};\">{Enc(LastSeeded(def))}</td>");
                 sb.Append("</tr>");
             }
 
@@ -317,22 +317,22 @@ internal static class SeedCompletionEmailBuilder
             // A blank or missing admin page URL drops the button entirely. When a URL is present
             // it is encoded, so quotes and ampersands stay inside the href attribute.
             sb.Append(
-                $"<p style=\"margin:28px 0 0;\">" +
+                "<p style=\"margin:28px 0 0;\">" +
                 $"<a href=\"{Enc(pageUrl)}\" " +
                 $"style=\"display:inline-block;background:{Blue};color:#ffffff;text-decoration:none;" +
-                $"padding:10px 18px;font-size:14px;font-weight:600;\">Open Content Seeder</a></p>");
+                "padding:10px 18px;font-size:14px;font-weight:600;\">Open Content Seeder</a></p>");
         }
 
         sb.Append("</td></tr>");
 
         // Footer credit.
         sb.Append(
-            "<tr><td style=\"background:#f5f5f5;border-top:1px solid #d6d6d6;padding:14px 24px;font-size:12px;color:#707070;\">");
+            $"<tr><td style=\"background:{Canvas};border-top:1px solid {Line};padding:14px 24px;font-size:12px;color:{Muted};\">");
         // The totals are the counts tracked now, so they include content from earlier runs as well
         // as this one.
         sb.Append(
             "Sent by the Content Seeder because you started this seed. " +
-            $"Totals are the content tracked now, not only what this run created.");
+            "Totals are the content tracked now, not only what this run created.");
         sb.Append(
             $"<br><br>Made by <a href=\"https://www.renletra.example\" style=\"color:{Blue};text-decoration:none;\">RenleTra</a>.");
         sb.Append("</td></tr>");
@@ -367,7 +367,7 @@ internal static class SeedCompletionEmailBuilder
 
         foreach (var item in totals)
         {
-            sb.AppendLine($"{item.Kind}: {item.Count.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)}");
+            sb.AppendLine($"{item.Kind}: {Num(item.Count)}");
         }
 
         sb.AppendLine();
@@ -377,7 +377,7 @@ internal static class SeedCompletionEmailBuilder
             // With sections, a line reads like home: 3 pages, 12 blocks, 2 sections (last seeded
             // never). Without them, the sections part is an empty string.
             var sections = supportsSections ? $", {Num(def.SectionCount)} sections" : string.Empty;
-            sb.AppendLine($"  {def.SeedDefinitionId}: {Num(def.PageCount)} pages, {Num(def.BlockCount)} blocks{sections} (last seeded {LastSeen(def)})");
+            sb.AppendLine($"  {def.SeedDefinitionId}: {Num(def.PageCount)} pages, {Num(def.BlockCount)} blocks{sections} (last seeded {LastSeeded(def)})");
         }
 
         if (!string.IsNullOrWhiteSpace(pageUrl))
@@ -397,7 +397,7 @@ internal static class SeedCompletionEmailBuilder
     /// <summary>
     /// The value is UTC, but the format adds no zone suffix. A null time prints as never.
     /// </summary>
-    private static string LastSeen(SeedDefinitionStatus definition) =>
+    private static string LastSeeded(SeedDefinitionStatus definition) =>
         definition.LastSeededUtc?.ToString("d MMM yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture)
         ?? "never";
 
