@@ -2,7 +2,7 @@ namespace RenleTra.Optimizely.ContentSeeder.Abstractions;
 
 /// <summary>
 /// Metadata record tracking a seeded content item for idempotency and teardown.
-/// Stored via <see cref="IRecordStore"/>.
+/// Stored via <see cref="ISeedTracker"/>.
 /// </summary>
 public sealed class ContentSeederRecord
 {

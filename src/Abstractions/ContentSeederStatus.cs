@@ -73,7 +73,7 @@ public sealed record ContentSeederStatus
 /// <summary>
 /// Snapshot of a seeding operation's lifecycle state.
 /// </summary>
-/// <param name="Name">The operation name (e.g. "Seed", "Replant").</param>
+/// <param name="Name">The operation name (e.g. "Seed", "Reseed").</param>
 /// <param name="IsRunning">Whether an operation is currently in progress.</param>
 /// <param name="StartedUtc">When the operation started.</param>
 /// <param name="CompletedUtc">When the operation finished (null if still running).</param>

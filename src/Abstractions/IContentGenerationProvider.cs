@@ -8,10 +8,9 @@
  * An implementation must do nothing when the token is already cancelled on entry.
  */
 using System.Reflection;
+using RenleTra.Optimizely.ContentSeeder.Options;
 
 namespace RenleTra.Optimizely.ContentSeeder.Abstractions;
-
-using ProviderOptions = Options.ImageProvider;
 
 /// <summary>
 /// Implementations of this interface are responsible for populating the properties of content instances
@@ -29,7 +28,7 @@ public interface IContentGenerationProvider
   /// of data the provider understands how to generate and store.</param>
   /// <param name="language">The language code or culture identifier to use for content generation. Cannot be null or empty.</param>
   /// <param name="contentType">The content type in use, providing additional context for established mapping propertiess.</param>
-  /// <param name="imageSizes">Published images dimensions per <see ContentBundleType/> name.</param>
+  /// <param name="imageSizes">Published images dimensions per property name.</param>
   /// <param name="ct">A cancellation token that an implementation should use to abort processing.</param>
   /// <returns>A task that represents the asynchronous population operation.</returns>
   Task PopulateAsync(
@@ -49,8 +48,8 @@ public interface IContentGenerationProvider
   /// of data the provider understands how to generate and store.</param>
   /// <param name="language">The language code or culture identifier to use for content generation. Cannot be null or empty.</param>
   /// <param name="contentType">The content type in use, providing additional context for established mapping propertiess.</param>
-  /// <param name="imageSizes">Published images dimensions per <see ContentBundleType/> name.</param>
-  /// <param name="imageProviders">Provider names for each <see ContentBundleType/> name to use.</param>
+  /// <param name="imageSizes">Published images dimensions per property name.</param>
+  /// <param name="imageProviders">Provider names for each property name to use.</param>
   /// <param name="ct">A cancellation token that an implementation should use to abort processing.</param>
   /// <returns>A task that represents the asynchronous population operation.</returns>
   Task PopulateAsync(
@@ -59,7 +58,7 @@ public interface IContentGenerationProvider
     string language,
     Type? contentType, 
     IReadOnlyDictionary<string, (int Width, int Height)>? imageSizes,
-    IReadOnlyDictionary<string, ProviderOptions>? imageProviders,
+    IReadOnlyDictionary<string, ImageProvider>? imageProviders,
     CancellationToken ct = default)
     => PopulateAsync(content, properties, language, contentType, imageSizes, ct);
 }
@@ -79,7 +78,7 @@ internal static class ContentGenerationProviderExtensions
     string language,
     Type? contentType,
     IReadOnlyDictionary<string, (int Width, int Height)>? imageSizes,
-    IReadOnlyDictionary<string, ProviderOptions>? imageProviders,
+    IReadOnlyDictionary<string, ImageProvider>? imageProviders,
     CancellationToken ct)
   {
     // A null map and an empty map are handled the same way, so the longer overload is only reached

@@ -37,7 +37,7 @@ public sealed class ContentSeederMigration
         // SeedDefinitionId and SeedRunId are indexed for lookups by definition or by run. The
         // BlockDefinitionId index is filtered to non-null values, so rows without a block
         // definition add nothing to it.
-        const string createTableSql = """
+        const string createRecordTableSql = """
             IF NOT EXISTS (
                 SELECT 1 FROM INFORMATION_SCHEMA.TABLES
                 WHERE TABLE_NAME = 'ContentSeederRecord'
@@ -82,7 +82,7 @@ public sealed class ContentSeederMigration
             END
             """;
 
-        await _db.ExecuteAsync(createTableSql).ConfigureAwait(false);
+        await _db.ExecuteAsync(createRecordTableSql).ConfigureAwait(false);
         await _db.ExecuteAsync(createDefinitionTableSql).ConfigureAwait(false);
 
         _logger.LogInformation("ContentSeederRecord migration check complete.");
