@@ -6,8 +6,6 @@
  * override earlier ones, while prompts accumulate. Briefs registered under a named instance are
  * folded in a second pass after the type-wide ones.
  */
-using System.Linq.Expressions;
-
 namespace RenleTra.Optimizely.ContentSeeder.Definitions;
 
 /// <summary>
@@ -43,7 +41,7 @@ public sealed class AiWritingBrief
         ArgumentNullException.ThrowIfNull(configure);
         var brief = new ContentTypeBrief<T>();
         configure(brief);
-        _contentTypes.Add(brief);
+        _briefs.Add(brief);
         return this;
     }
 
@@ -59,7 +57,7 @@ public sealed class AiWritingBrief
         // plain equality.
         var brief = new ContentTypeBrief<T>(DefinitionInstance.Normalise(instance));
         configure(brief);
-        _contentTypes.Add(brief);
+        _briefs.Add(brief);
         return this;
     }
 
@@ -126,14 +124,14 @@ public sealed class AiWritingBrief
 
     /// <summary>Whether guidance has been registered for a named instance of a content type.</summary>
     internal bool HasInstance(Type contentType, string instance) =>
-        _contentTypes.Any(b => b.Instance == instance && b.ContentType.IsAssignableFrom(contentType));
+        _briefs.Any(b => b.Instance == instance && b.ContentType.IsAssignableFrom(contentType));
 
     /// <summary>
     /// OrderBy is stable, so briefs at equal depth keep registration order. Interfaces sort first,
     /// then object, then each class below it.
     /// </summary>
     private List<ContentTypeBrief> Applicable(Type contentType, string? instance) =>
-        _contentTypes
+        _briefs
             .Where(b => b.Instance == instance && b.ContentType.IsAssignableFrom(contentType))
             .OrderBy(b => InheritanceDepth(b.ContentType))
             .ToList();
@@ -191,7 +189,7 @@ public sealed class AiWritingBrief
     /// <summary>
     /// Holds every registered brief in registration order. It is only appended to, never cleared.
     /// </summary>
-    private readonly List<ContentTypeBrief> _contentTypes = [];
+    private readonly List<ContentTypeBrief> _briefs = [];
 
     /// <summary>Phrases to steer content away from.</summary>
     public IReadOnlyList<string> AvoidPhrases { get; init; } = [];

@@ -64,16 +64,16 @@ internal static IReadOnlyDictionary<string, Options.ImageProvider>? Merge(
 {
     // Only an ImageSet carries providers. A plain dictionary of sizes, or a set with no providers,
     // falls through and the separately given providers come back unchanged, null included.
-    if (sizes is ImageSet imageSet && imageSet.Providers is { Count: > 0 } settled)
+    if (sizes is ImageSet imageSet && imageSet.Providers is { Count: > 0 } carried)
     {
         if (providers is not { Count: > 0 })
         {
-            return settled;
+            return carried;
         }
 
         // Copies into a new map so the set's own providers are left as they are. For example, a
         // set holding Hero->A and Logo->B merged with Hero->C gives Hero->C and Logo->B.
-        var map = new Dictionary<string, Options.ImageProvider>(settled, StringComparer.Ordinal);
+        var map = new Dictionary<string, Options.ImageProvider>(carried, StringComparer.Ordinal);
         foreach (var (key, value) in providers)
         {
             map[key] = value;

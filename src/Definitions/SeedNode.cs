@@ -79,7 +79,7 @@ public class SeedNode
         string? instance = null, IReadOnlyDictionary<string, ImageProvider>? imageProviders = null, string? key = null,
         IReadOnlyList<ContentReferenceAssignment>? references = null)
     {
-        ArgumentNullException.ThrowIfNull(type, nameof(type));
+        ArgumentNullException.ThrowIfNull(type);
 
         // Zero is allowed here. A keyed node must have a count of exactly one, which
         // SeedTree.Validate enforces rather than this constructor.

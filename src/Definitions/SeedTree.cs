@@ -65,7 +65,7 @@ public class SeedTree
 
         // Content area assignments are checked before references, so a content area error is
         // reported first when both kinds of error are present.
-        ValidateNodes(Nodes, blockIds, pageKeys);
+        ValidateContentAreas(Nodes, blockIds, pageKeys);
         ValidateReferences(Nodes, blockIds, pageKeys);
     }
 
@@ -144,7 +144,7 @@ public class SeedTree
     /// Checks every id named by a content area assignment against both sets, recursing into
     /// children in the same way as the other walks.
     /// </summary>
-    private static void ValidateNodes(
+    private static void ValidateContentAreas(
         IReadOnlyList<SeedNode> nodes,
         HashSet<string> blockIds,
         HashSet<string> pageKeys)
@@ -166,7 +166,7 @@ public class SeedTree
                 }
             }
 
-            ValidateNodes(node.Children, blockIds, pageKeys);
+            ValidateContentAreas(node.Children, blockIds, pageKeys);
         }
     }
 }
