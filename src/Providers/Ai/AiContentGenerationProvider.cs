@@ -211,12 +211,12 @@ public abstract class AiContentGenerationProvider : IContentGenerationProvider, 
 
         // Passing the source pairs each target with the object its text is read from; block list
         // items are matched by index.
-        var blockTargets = CollectTargets(target, source, props, type, brief, typeBrief, prefix: "", depth: 0, languageVersion: LanguageVersionScope.IsActive);
+        var targets = CollectTargets(target, source, props, type, brief, typeBrief, prefix: "", depth: 0, languageVersion: LanguageVersionScope.IsActive);
         // Copied blocks hold the source-language text, so each nested field is refilled with a
         // placeholder; otherwise a failed translation would leave untranslated text in the target.
-        foreach (var leftover in blockTargets.Where(t => !ReferenceEquals(t.Owner, target)))
+        foreach (var nested in targets.Where(t => !ReferenceEquals(t.Owner, target)))
         {
-            await _fallback.PopulateAsync(leftover.Owner!, [leftover.Property], targetLanguage, _model.GetOriginalType(leftover.Owner!), null, ct).ConfigureAwait(false);
+            await _fallback.PopulateAsync(nested.Owner!, [nested.Property], targetLanguage, _model.GetOriginalType(nested.Owner!), null, ct).ConfigureAwait(false);
         }
 
         if (_disabledReason is not null)
@@ -225,8 +225,8 @@ public abstract class AiContentGenerationProvider : IContentGenerationProvider, 
         }
 
         var fields = new List<AiTextField>();
-        var translatable2 = new List<Target>();
-        foreach (var t in blockTargets)
+        var sentTargets = new List<Target>();
+        foreach (var t in targets)
         {
             // A target with no source counterpart, such as a list item past the end of the source
             // list, keeps its placeholder.
@@ -243,7 +243,7 @@ public abstract class AiContentGenerationProvider : IContentGenerationProvider, 
             }
             fields.Add(t.Field with { SourceText = sourceText });
             // Kept alongside fields, so ApplyAsync writes only the fields that were actually sent.
-            translatable2.Add(t);
+            sentTargets.Add(t);
         }
         if (fields.Count == 0)
         {
@@ -256,7 +256,7 @@ public abstract class AiContentGenerationProvider : IContentGenerationProvider, 
 
         if (json is not null)
         {
-            await ApplyAsync(translatable2, json, targetLanguage, brief, typeName, ct).ConfigureAwait(false);
+            await ApplyAsync(sentTargets, json, targetLanguage, brief, typeName, ct).ConfigureAwait(false);
         }
     }
 
@@ -336,8 +336,8 @@ public abstract class AiContentGenerationProvider : IContentGenerationProvider, 
             {
                 // Reference types and strings accept null, so the placeholder is dropped to nothing.
                 // A non-nullable value type cannot be null; give it its default instead.
-                var nullable = prop.PropertyType.IsValueType && Nullable.GetUnderlyingType(prop.PropertyType) is null;
-                prop.SetValue(content, nullable ? Activator.CreateInstance(prop.PropertyType) : null);
+                var nonNullable = prop.PropertyType.IsValueType && Nullable.GetUnderlyingType(prop.PropertyType) is null;
+                prop.SetValue(content, nonNullable ? Activator.CreateInstance(prop.PropertyType) : null);
             }
         }
     }
@@ -369,7 +369,7 @@ public abstract class AiContentGenerationProvider : IContentGenerationProvider, 
 
         // Depth 0 is the item itself, so text is collected down to depth 3 but no blocks deeper
         // than that are walked.
-        if (depth >= 3)
+        if (depth >= BogusContentGenerationProvider.MaxBlockDepth)
         {
             return targets;
         }
@@ -437,7 +437,7 @@ public abstract class AiContentGenerationProvider : IContentGenerationProvider, 
     private void CopyBlockProperty(object source, object target, PropertyInfo prop, int depth, bool languageVersion)
     {
         var value = prop.GetValue(source);
-        if (_model.TryGetBlockListItemType(prop.PropertyType, out var item))
+        if (_model.TryGetBlockListItemType(prop.PropertyType, out var itemType))
         {
             if (value is not System.Collections.IList list)
             {
@@ -446,13 +446,13 @@ public abstract class AiContentGenerationProvider : IContentGenerationProvider, 
             }
             // A fresh List of the item type, so the target never shares the source's list
             // instance.
-            var copy = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(item))!;
+            var copy = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType))!;
             foreach (var original in list)
             {
                 if (original is not null)
                 {
                     // Each item is a new block; null items are dropped from the copy.
-                    copy.Add(CopyBlock(original, item, null, depth + 1, languageVersion: false));
+                    copy.Add(CopyBlock(original, itemType, null, depth + 1, languageVersion: false));
                 }
             }
             prop.SetValue(target, copy);
@@ -474,12 +474,12 @@ public abstract class AiContentGenerationProvider : IContentGenerationProvider, 
     }
 
     /// <summary>
-    /// Copies a block's writable values into into, or into a new block when into is null, skipping
-    /// content areas and copying nested blocks only while depth is under 3.
+    /// Copies a block's writable values into existing, or into a new block when existing is null,
+    /// skipping content areas and copying nested blocks only while depth is under 3.
     /// </summary>
-    private object CopyBlock(object source, Type type, object? into, int depth, bool languageVersion)
+    private object CopyBlock(object source, Type type, object? existing, int depth, bool languageVersion)
     {
-        var block = into ?? _model.CreateBlock(type);
+        var block = existing ?? _model.CreateBlock(type);
         foreach (var prop in BlockPropertySelector.WritableBlockProperties(_model, type, languageVersion))
         {
             if (!prop.CanRead || _model.IsContentArea(prop.PropertyType))
@@ -488,7 +488,7 @@ public abstract class AiContentGenerationProvider : IContentGenerationProvider, 
             }
             if (IsBlockProperty(prop.PropertyType))
             {
-                if (depth < 3)
+                if (depth < BogusContentGenerationProvider.MaxBlockDepth)
                 {
                     CopyBlockProperty(source, block, prop, depth, languageVersion);
                 }

@@ -45,7 +45,7 @@ public sealed record AiTextField(
 /// <summary>
 /// Holds everything a provider needs for one call. Language is the language the reply should be in,
 /// which for a translation is the target language. Fields is the same list the prompts and schema
-/// were built from. Kind stays Compose unless the builder method sets it.
+/// were built from. Kind stays Write unless the builder method sets it.
 /// </summary>
 public sealed record AiContentRequest(
     string ContentTypeName,
@@ -94,7 +94,7 @@ public static class AiPromptBuilder
     ];
 
     /// <summary>
-    /// Returns a Compose request. The system prompt holds the fixed writing rules followed by the
+    /// Returns a Write request. The system prompt holds the fixed writing rules followed by the
     /// brief's site, tone, audience and house-style lines, each left out when blank. The user
     /// prompt gives the language, the type brief's prompts, a random angle, one line per field from
     /// Describe, and the format rule. The schema reuses Describe, so each field is described the
@@ -128,11 +128,11 @@ public static class AiPromptBuilder
         var paragraphs = Math.Max(1, brief.MaxParagraphs);
 
         var user = new System.Text.StringBuilder();
-        var language_label = LanguageLabel(language);
+        var languageLabel = LanguageLabel(language);
         // The label comes from LanguageLabel, so "fr" reads as "French (fr)" here and in the next
         // sentence.
-        user.Append("Write the content for one item of the content type \"").Append(typeName).AppendLine("\", in " + language_label + ".");
-        user.Append("Write every field in ").Append(language_label).AppendLine(" only, even if these instructions are in English.");
+        user.Append("Write the content for one item of the content type \"").Append(typeName).AppendLine("\", in " + languageLabel + ".");
+        user.Append("Write every field in ").Append(languageLabel).AppendLine(" only, even if these instructions are in English.");
         // Each prompt of the resolved type brief goes on its own line, trimmed and in list order.
         foreach (var prompt in typeBrief.Prompts)
         {
@@ -374,7 +374,7 @@ public static class AiPromptBuilder
         {
             ["type"] = "object",
             ["properties"] = properties,
-            ["required"] = new System.Text.Json.Nodes.JsonArray(fields.Select(f => (System.Text.Json.Nodes.JsonNode)System.Text.Json.Nodes.JsonValue.Create(f.Name)!).ToArray()),
+            ["required"] = new System.Text.Json.Nodes.JsonArray(fields.Select(f => System.Text.Json.Nodes.JsonValue.Create(f.Name)).ToArray()),
             ["additionalProperties"] = false
         };
         // Serialised without indentation, since the schema is passed as a value rather than shown
