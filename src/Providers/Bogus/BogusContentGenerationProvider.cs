@@ -97,7 +97,7 @@ public sealed class BogusContentGenerationProvider : IContentGenerationProvider,
         IEnumerable<PropertyInfo> properties,
         string language,
         Type? contentType,
-        IReadOnlyDictionary<string, (int width, int height)>? imageSizes,
+        IReadOnlyDictionary<string, (int Width, int Height)>? imageSizes,
         IReadOnlyDictionary<string, ImageProvider>? imageProviders,
         int depth,
         bool languageVersion,
@@ -144,8 +144,8 @@ public sealed class BogusContentGenerationProvider : IContentGenerationProvider,
                     {
                         // A per-property provider wins over the library default.
                         var handle = imageProviders is not null && imageProviders.TryGetValue(prop.Name, out var imageProvider)
-                            ? await _imageContentFactory.CreateImageAsync(dims.width, dims.height, imageProvider, ct).ConfigureAwait(false)
-                            : await _imageContentFactory.CreateImageAsync(dims.width, dims.height, ct).ConfigureAwait(false);
+                            ? await _imageContentFactory.CreateImageAsync(dims.Width, dims.Height, imageProvider, ct).ConfigureAwait(false)
+                            : await _imageContentFactory.CreateImageAsync(dims.Width, dims.Height, ct).ConfigureAwait(false);
 
                         // An empty handle means no asset was produced, so the property is left
                         // unset.
@@ -211,15 +211,15 @@ public sealed class BogusContentGenerationProvider : IContentGenerationProvider,
                 // Rules are looked up by the declared content type when one is given, otherwise by
                 // the model adapter's original type of the object, together with the property
                 // name, the language and the current seed instance scope.
-                var nested = _definitionAccessor?.Current?.Generators?.Resolve(
+                var generatorRule = _definitionAccessor?.Current?.Generators?.Resolve(
                     contentType ?? _model.GetOriginalType(content),
                     prop.Name,
                     language,
                     SeedInstanceScope.Current);
                 // A rule's output passes through RuleValue for rich text handling; without a rule,
                 // ResolveValue's built-in lookup applies.
-                var value = nested is not null
-                    ? RuleValue(nested(faker), prop)
+                var value = generatorRule is not null
+                    ? RuleValue(generatorRule(faker), prop)
                     : ResolveValue(prop, faker, typeName);
 
                 // A null value leaves the property as it was rather than clearing it.
@@ -279,7 +279,7 @@ public sealed class BogusContentGenerationProvider : IContentGenerationProvider,
     /// Carries the narrowed sizes and providers for one block level into the block helpers.
     /// </summary>
     private sealed record NestedImages(
-        IReadOnlyDictionary<string, (int width, int height)>? Sizes,
+        IReadOnlyDictionary<string, (int Width, int Height)>? Sizes,
         IReadOnlyDictionary<string, ImageProvider>? Providers);
 
     private async Task PopulateLocalBlockAsync(
@@ -492,10 +492,10 @@ public sealed class BogusContentGenerationProvider : IContentGenerationProvider,
 
         // The name lookup also receives the content-type name, which is null when the caller gave
         // no contentType.
-        var resolve = _propertyMap.Resolve(prop.Name, typeName);
-        if (resolve is not null)
+        var generator = _propertyMap.Resolve(prop.Name, typeName);
+        if (generator is not null)
         {
-            return resolve(faker);
+            return generator(faker);
         }
 
         // The final step picks a generator by the property's type; a null result leaves the

@@ -18,15 +18,11 @@ namespace RenleTra.Optimizely.ContentSeeder.Providers.Bogus;
 /// </summary>
 internal static class BogusHeuristicMap
 {
-    private static readonly IBogusPropertyMap _instance = new DefaultBogusPropertyMap(
+    private static readonly DefaultBogusPropertyMap _instance = new DefaultBogusPropertyMap(
         Microsoft.Extensions.Options.Options.Create(new BogusGeneratorMapOptions()));
 
-    /// <summary>
-    /// The cast holds because the initializer always constructs _instance as a
-    /// DefaultBogusPropertyMap.
-    /// </summary>
     public static IReadOnlyDictionary<string, Func<Faker, object?>> Map
-        => ((DefaultBogusPropertyMap)_instance).BuiltInMap;
+        => _instance.BuiltInMap;
 
     public static Func<Faker, object?>? Resolve(string propertyName, string? contentTypeName = null)
         => _instance.Resolve(propertyName, contentTypeName);

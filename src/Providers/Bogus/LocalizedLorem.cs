@@ -45,8 +45,8 @@ internal static class LocalizedLorem
             if (HasOwnLorem(locale)) return;
 
             var database = global::Bogus.Database.GetLocale(locale);
-            var parsed = new BArray();
-            foreach (var w in words) parsed.Add(new BValue(w));
+            var wordArray = new BArray();
+            foreach (var w in words) wordArray.Add(new BValue(w));
 
             // An existing lorem object keeps its other entries and only its word list is replaced.
             if (database.TryGetValue("lorem", out var existing) && existing is BObject lorem)
@@ -54,7 +54,7 @@ internal static class LocalizedLorem
             else
                 database.Add("lorem", lorem = new BObject());
 
-            lorem.Add("words", parsed);
+            lorem.Add("words", wordArray);
         }
     }
 
@@ -62,11 +62,11 @@ internal static class LocalizedLorem
     {
         var english = ((BArray)global::Bogus.Database.Get("lorem", "words", "en", "en")).Cast<BValue>()
             .Select(v => v.StringValue).ToHashSet(StringComparer.Ordinal);
-        var f = new Faker(locale);
+        var faker = new Faker(locale);
         // If all thirty sampled words appear in the English list, the locale is treated as falling
         // back to English filler. A single word outside that list counts as the locale's own
         // lorem.
-        return Enumerable.Range(0, 30).Any(_ => !english.Contains(f.Lorem.Word(), StringComparer.Ordinal));
+        return Enumerable.Range(0, 30).Any(_ => !english.Contains(faker.Lorem.Word(), StringComparer.Ordinal));
     }
 
     private static string[] Split(string words)

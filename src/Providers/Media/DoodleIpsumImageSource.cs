@@ -61,7 +61,7 @@ public sealed class DoodleIpsumImageSource(IHttpClientFactory httpClientFactory,
             // whichever comes first.
             timeout.CancelAfter(RequestTimeout);
 
-            HttpClient client = httpClientFactory.CreateClient("ContentSeeder");
+            HttpClient client = httpClientFactory.CreateClient(ContentSeederNames.HttpClient);
             byte[] data = await client.GetByteArrayAsync(url, timeout.Token).ConfigureAwait(false);
             // The extension is fixed as .png; the response's content type is not inspected.
             return new GeneratedImage(data, ".png");
